@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API;
@@ -278,8 +277,7 @@ public class Game
     public static Game Load(string folder)
     {
         ModInfo info = JsonConvert.DeserializeObject<ModInfo>(File.ReadAllText(Path.Combine(folder, "modinfo.json")));
-        Assembly mod = AssemblyLoadContext.Default.Assemblies.FirstOrDefault(a => a.GetName().Name == info.Name)
-            ?? Assembly.LoadFrom(Path.Combine(folder, info.Name + ".dll"));
+        Assembly mod = Assembly.LoadFrom(Path.Combine(folder, info.Name + ".dll"));
         Game game = new();
         game.Server = game.ServerApi.world = new World { api = game.ServerApi };
         game.ClientApi.world = game.Server.Client = game.Client = new ClientWorld { api = game.ClientApi, ClaimedBy = game.Server.ClaimedBy };
