@@ -333,11 +333,11 @@ public class Game
     }
 
     // Aims the player at box `box` of the block at pos and calls the block, in the client
-    // world first, then in the server's (or only there); returns the server's answer.
-    bool Call(string uid, BlockPos pos, int box, Func<Block, World, IPlayer, BlockSelection, bool> call, bool serverOnly = false)
+    // world first, then in the server's (or only in the one given); returns the last answer.
+    bool Call(string uid, BlockPos pos, int box, Func<Block, World, IPlayer, BlockSelection, bool> call, World only = null)
     {
         bool result = false;
-        foreach (World world in serverOnly ? new[] { Server } : Worlds)
+        foreach (World world in only != null ? new[] { only } : Worlds)
         {
             Player player = (Player)world.PlayerByUid(uid);
             player.CurrentBlockSelection = new BlockSelection { Position = pos, Block = world.GetBlock(pos), SelectionBoxIndex = box };
@@ -350,7 +350,7 @@ public class Game
     public bool Place(string uid, ItemStack stack, BlockPos pos)
     {
         string failure = null;
-        return Call(uid, pos, 0, (block, world, player, sel) => stack.Block.TryPlaceBlock(world, player, stack, sel, ref failure), true);
+        return Call(uid, pos, 0, (block, world, player, sel) => stack.Block.TryPlaceBlock(world, player, stack, sel, ref failure), Server);
     }
 
     // Right-click on box `box` at pos. While it answers true the player holds the button.
@@ -405,7 +405,7 @@ public class Game
     public string[] Help(string uid, BlockPos pos)
     {
         WorldInteraction[] help = null;
-        Call(uid, pos, 0, (block, world, player, sel) => (help = block.GetPlacedBlockInteractionHelp(world, sel, player)) != null);
+        Call(uid, pos, 0, (block, world, player, sel) => (help = block.GetPlacedBlockInteractionHelp(world, sel, player)) != null, Client);
         return help.Select(w => (w.HotKeyCode == null ? "" : w.HotKeyCode + " + ") + w.MouseButton + ": " + Lang.Get(w.ActionLangCode)).ToArray();
     }
 
