@@ -181,6 +181,8 @@ public class Tests
         // Turned to the east, the frame's beam runs along z; the bell hangs from the frame's point.
         Assert.Equal(1, rest[0].xyz.Where((v, i) => i % 3 == 2).Max(), 3);
         Assert.Equal(13 / 16f, rest[2].xyz.Where((v, i) => i % 3 == 1).Max(), 3);
+        game.Advance(0.1f);
+        Assert.Empty(game.ClientApi.Drawn);
         game.Interact("alice", pos);
         game.Advance(1);
         Assert.Equal(1, ChunkMeshes());
