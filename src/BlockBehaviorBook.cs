@@ -188,7 +188,10 @@ namespace SoundOfConfession
                         world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
                     }
 
-                    world.PlaySoundAt(new AssetLocation(PickUpSound), pos.X, pos.Y, pos.Z, byPlayer);
+                    if (PickUpSound != null)
+                    {
+                        world.PlaySoundAt(new AssetLocation(PickUpSound), pos.X, pos.Y, pos.Z, byPlayer);
+                    }
 
                 }
             }

@@ -160,16 +160,16 @@ namespace SoundOfConfession
 
             if (worldForResolving.Side == EnumAppSide.Client)
             {
-                // The server sends client ids rather than player UIDs. Entries whose id is gone
-                // are dropped, and matched ids are removed from the list, so any ids left are new
-                // ringers. Players already listed keep their original start time.
+                // The server sends client ids rather than player UIDs. Entries whose id or player
+                // is gone are dropped, and matched ids are removed from the list, so any ids left
+                // are new ringers. Players already listed keep their original start time.
                 List<int> clientIds = new List<int>((tree["clientIdsRinging"] as IntArrayAttribute).value);
                 quantityPlayersRinging = clientIds.Count;
 
                 foreach (var key in playersRinging.Keys.ToArray())
                 {
                     var plr = Api.World.PlayerByUid(key);
-                    if (!clientIds.Contains(plr.ClientId)) playersRinging.Remove(key);
+                    if (plr == null || !clientIds.Contains(plr.ClientId)) playersRinging.Remove(key);
                     else clientIds.Remove(plr.ClientId);
                 }
 
@@ -396,6 +396,12 @@ namespace SoundOfConfession
             }
 
             return true;
+        }
+
+        // Unloading frees the renderer and sounds; a reload makes them anew.
+        public override void OnBlockUnloaded()
+        {
+            OnBlockRemoved();
         }
 
         public override void OnBlockRemoved()

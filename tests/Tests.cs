@@ -126,6 +126,8 @@ public class Tests
         // Rung on the server alone, the client learns the ringer from the server's tree.
         ((BlockEntityBell)game.Server.GetBlockEntity(pos)).SetPlayerRinging(bob, true);
         Assert.Equal(new[] { 2 }, Ringers(game.Client));
+        game.Client.Players.RemoveAt(1);
+        game.Advance(0.1f);
     }
 
     [Fact]
@@ -197,6 +199,9 @@ public class Tests
         game.Server.SetBlock(0, pos);
         Assert.Empty(game.ClientApi.Renderers);
         Assert.All(game.Client.LoadedSounds, s => Assert.True(s.Disposed));
+        Set("confession:bell-copper-large-east");
+        game.Client.GetBlockEntity(pos).OnBlockUnloaded();
+        Assert.Empty(game.ClientApi.Renderers);
     }
 
     ItemStack Metal(string code) => new(new Item { Code = new AssetLocation(code) });

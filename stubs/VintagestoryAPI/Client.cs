@@ -75,8 +75,7 @@ public class LoadedTexture
 public class MeshRef : IDisposable
 {
     public MeshData Data;
-    public bool Disposed;
-    public void Dispose() => Disposed = true;
+    public void Dispose() { }
 }
 
 // Only vertex positions, three floats each, in block units.

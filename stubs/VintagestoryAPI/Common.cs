@@ -288,6 +288,7 @@ public abstract class BlockEntity
     public void MarkDirty() => World.SendToClient(this);
     public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tesselator) => false;
     public virtual void OnBlockRemoved() => World.RemoveTickListeners(this);
+    public virtual void OnBlockUnloaded() => World.RemoveTickListeners(this);
 }
 
 public class Shape
