@@ -81,9 +81,9 @@ namespace SoundOfConfession
                     .Translate(0.5f, 0.5f, 0.5f) //non variable below
                     .RotateY(angleYRad)
                     .Translate(-0.5f, -0.5f, -0.5f) // to center on Y axis
-                    .Translate(rotorAxis.X/(float) 16, rotorAxis.Y/(float) 16, rotorAxis.Z/(float) 16) // move in rotor axis
+                    .Translate(rotorAxis.X/16f, rotorAxis.Y/16f, rotorAxis.Z/16f) // move in rotor axis
                     .RotateX(bellSimulation.bellAngle) // rotate arround rotor axis
-                    .Translate(-rotorAxis.X/(float) 16, -rotorAxis.Y/(float) 16, -rotorAxis.Z/(float) 16) // move back out of rotor axis
+                    .Translate(-rotorAxis.X/16f, -rotorAxis.Y/16f, -rotorAxis.Z/16f) // move back out of rotor axis
                     .Values
                 ;
                 // The rotor and bell share one matrix, so they swing together.
@@ -98,9 +98,9 @@ namespace SoundOfConfession
                     .Translate(0.5f, 0.5f, 0.5f) //non variable below
                     .RotateY(angleYRad)
                     .Translate(-0.5f, -0.5f, -0.5f) // to center on Y axis
-                    .Translate(rotorAxis.X/(float) 16, rotorAxis.Y/(float) 16, rotorAxis.Z/(float) 16) // move in rotor axis
+                    .Translate(rotorAxis.X/16f, rotorAxis.Y/16f, rotorAxis.Z/16f) // move in rotor axis
                     .RotateX(bellSimulation.clapperAngle) // rotate arround rotor axis
-                    .Translate(-rotorAxis.X/(float) 16, -rotorAxis.Y/(float) 16, -rotorAxis.Z/(float) 16) // move back out of rotor axis
+                    .Translate(-rotorAxis.X/16f, -rotorAxis.Y/16f, -rotorAxis.Z/16f) // move back out of rotor axis
                     .Values
                 ;
                 render.RenderMesh(clapperMeshref);                    

@@ -351,13 +351,13 @@ namespace SoundOfConfession
                 if (name == "bell" || name == "clapper")
                 {
                     mesh.Scale(
-                        GetOrLoadAttachmentPoint("BellAttachmentBell") / (float)16,
+                        GetOrLoadAttachmentPoint("BellAttachmentBell") / 16f,
                         bellSimulation.scale,
                         bellSimulation.scale,
                         bellSimulation.scale
                     )
                     .Translate(
-                        (GetOrLoadAttachmentPoint("BellAttachmentFrame") - GetOrLoadAttachmentPoint("BellAttachmentBell")) / (float)16
+                        (GetOrLoadAttachmentPoint("BellAttachmentFrame") - GetOrLoadAttachmentPoint("BellAttachmentBell")) / 16f
                     );
                 }
                 Api.ObjectCache[Block.Code + name] = mesh;
