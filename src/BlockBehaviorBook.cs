@@ -41,10 +41,8 @@ namespace SoundOfConfession
             // Highest page number; pages run from 0 to lastPage, so the default of 10 means eleven
             // pages.
             lastPage = properties["lastPage"].AsInt(10);
-            string soundString = block.Attributes?["PageSound"].AsString(null);
-            PageSound = AssetLocation.Create(soundString, block.Code.Domain);
-            string soundString2 = block.Attributes?["PickUpSound"].AsString(null);
-            PickUpSound = AssetLocation.Create(soundString2, block.Code.Domain);
+            PageSound = AssetLocation.Create(block.Attributes?["PageSound"].AsString(null), block.Code.Domain);
+            PickUpSound = AssetLocation.Create(block.Attributes?["PickUpSound"].AsString(null), block.Code.Domain);
             base.Initialize(properties);
         }
 
@@ -91,7 +89,7 @@ namespace SoundOfConfession
                 {
                     currentPage++;
                     // The facing is kept so the turned page stays rotated the same way.
-                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + orientation + "-" + currentPage + "-" + facing)); ;
+                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + orientation + "-" + currentPage + "-" + facing));
                     if (nextPage != null)
                     {
                         (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
@@ -161,7 +159,6 @@ namespace SoundOfConfession
             else if ((!byPlayer.Entity.Controls.CtrlKey && byPlayer.CurrentBlockSelection.SelectionBoxIndex == 1)
                 || (!byPlayer.Entity.Controls.CtrlKey && byPlayer.CurrentBlockSelection.SelectionBoxIndex == 0))
             {
-                bool firstItemCollect = true;
                 if (byPlayer.CurrentBlockSelection.Block != null)
                 {
                     // The picked-up stack always uses the "north" variant, so a held book keeps
@@ -180,13 +177,9 @@ namespace SoundOfConfession
                     // Lets other code react to the pickup as an item collection credited to this
                     // player.
                     world.Api.Event.PushEvent("onitemcollected", tree);
-                    if (firstItemCollect)
-                    {
-                        firstItemCollect = false;
-                        // Block id 0 removes the book after it has been handed out.
-                        world.BlockAccessor.SetBlock(0, pos);
-                        world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
-                    }
+                    // Block id 0 removes the book after it has been handed out.
+                    world.BlockAccessor.SetBlock(0, pos);
+                    world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
 
                     if (PickUpSound != null)
                     {
