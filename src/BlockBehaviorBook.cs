@@ -62,10 +62,10 @@ namespace SoundOfConfession
         {
             // Reads the block the player is aiming at rather than the block at pos, so both are
             // assumed to be the same block.
-            string orientation = byPlayer.CurrentBlockSelection.Block.Code.FirstCodePart();
+            string baseCode = byPlayer.CurrentBlockSelection.Block.Code.FirstCodePart();
             string facing = byPlayer.CurrentBlockSelection.Block.Variant[variantCode];
 
-            ItemStack mystack = new ItemStack(byPlayer.CurrentBlockSelection.Block, 1);
+            ItemStack stack = new ItemStack(byPlayer.CurrentBlockSelection.Block, 1);
 
             // Blocks without a "page" variant are not books this behavior can turn, so the
             // interaction is refused.
@@ -89,13 +89,13 @@ namespace SoundOfConfession
                 {
                     currentPage++;
                     // The facing is kept so the turned page stays rotated the same way.
-                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + orientation + "-" + currentPage + "-" + facing));
+                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + baseCode + "-" + currentPage + "-" + facing));
                     if (nextPage != null)
                     {
                         (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
                         // Replaces the whole block in place; nothing else about the book is kept
                         // across a page turn.
-                        world.BlockAccessor.SetBlock(nextPage.BlockId, pos, mystack);
+                        world.BlockAccessor.SetBlock(nextPage.BlockId, pos, stack);
                         // Neighbours are told about the swap so they can react to the changed
                         // block.
                         world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
@@ -108,11 +108,11 @@ namespace SoundOfConfession
                 }
                 else
                 {
-                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + orientation + "-0-" + facing));
+                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + baseCode + "-0-" + facing));
                     if (nextPage != null)
                     {
                         (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
-                        world.BlockAccessor.SetBlock(nextPage.BlockId, pos, mystack);
+                        world.BlockAccessor.SetBlock(nextPage.BlockId, pos, stack);
                         world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
                     }
                     else
@@ -134,10 +134,10 @@ namespace SoundOfConfession
                 if (currentPage != 0)
                 {
                     currentPage--;
-                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + orientation + "-" + currentPage + "-" + facing));
+                    Block nextPage = world.GetBlock(new AssetLocation("confession:" + baseCode + "-" + currentPage + "-" + facing));
                     if (nextPage != null)
                     {
-                        world.BlockAccessor.SetBlock(nextPage.BlockId, pos, mystack);
+                        world.BlockAccessor.SetBlock(nextPage.BlockId, pos, stack);
                         world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
                     }
                     else
@@ -163,15 +163,15 @@ namespace SoundOfConfession
                 {
                     // The picked-up stack always uses the "north" variant, so a held book keeps
                     // its page but not the facing it was placed with.
-                    mystack = new ItemStack(world.GetBlock(new AssetLocation("confession:" + orientation + "-" + currentPage + "-" + "north")), 1);
+                    stack = new ItemStack(world.GetBlock(new AssetLocation("confession:" + baseCode + "-" + currentPage + "-" + "north")), 1);
                     // If the inventory has no room, the book drops just above the block's centre
                     // instead of being lost.
-                    if (!byPlayer.InventoryManager.TryGiveItemstack(mystack))
+                    if (!byPlayer.InventoryManager.TryGiveItemstack(stack))
                     {
-                        world.SpawnItemEntity(mystack, pos.ToVec3d().AddCopy(0.5, 0.1, 0.5));
+                        world.SpawnItemEntity(stack, pos.ToVec3d().AddCopy(0.5, 0.1, 0.5));
                     }
                     TreeAttribute tree = new TreeAttribute();
-                    tree["itemstack"] = new ItemstackAttribute(mystack.Clone());
+                    tree["itemstack"] = new ItemstackAttribute(stack.Clone());
                     tree["byentityid"] = new LongAttribute(byPlayer.Entity.EntityId);
 
                     // Lets other code react to the pickup as an item collection credited to this
@@ -242,8 +242,8 @@ namespace SoundOfConfession
             // Requires the block to have a variant group named "facing"; otherwise no rotated
             // block is found and placement throws.
             AssetLocation loc = block.CodeWithVariant(variantCode, facings[0].Code);
-            Block bblock = world.BlockAccessor.GetBlock(loc);
-            if (bblock == null)
+            Block rotatedBlock = world.BlockAccessor.GetBlock(loc);
+            if (rotatedBlock == null)
             {
                 throw new NullReferenceException(
                     "Unable to to find a rotated block with code "
@@ -252,9 +252,9 @@ namespace SoundOfConfession
                 );
             }
 
-            if (bblock.CanPlaceBlock(world, byPlayer, blockSel, ref failureCode))
+            if (rotatedBlock.CanPlaceBlock(world, byPlayer, blockSel, ref failureCode))
             {
-                bblock.DoPlaceBlock(world, byPlayer, blockSel, itemstack);
+                rotatedBlock.DoPlaceBlock(world, byPlayer, blockSel, itemstack);
                 return true;
             }
             return false;

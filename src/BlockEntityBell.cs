@@ -257,9 +257,9 @@ namespace SoundOfConfession
                     // Only entities whose code path contains "drifter" are hit, within the same
                     // radius horizontally and vertically. Damage repeats on every 100 ms tick
                     // while IsStriking holds.
-                    foreach (var control in Api.World.GetEntitiesAround(Pos.ToVec3d(), Block.Attributes["EnemyDamageRadius"].AsFloat(0), Block.Attributes["EnemyDamageRadius"].AsFloat(0), foundEntity => { return foundEntity.Code.Path.Contains("drifter"); }))
+                    foreach (var entity in Api.World.GetEntitiesAround(Pos.ToVec3d(), Block.Attributes["EnemyDamageRadius"].AsFloat(0), Block.Attributes["EnemyDamageRadius"].AsFloat(0), foundEntity => { return foundEntity.Code.Path.Contains("drifter"); }))
                     {
-                        control.ReceiveDamage(new DamageSource()
+                        entity.ReceiveDamage(new DamageSource()
                         {
                             Source = EnumDamageSource.Machine,
                             SourceBlock = Block,
@@ -296,7 +296,7 @@ namespace SoundOfConfession
 
         private Vec3f LoadAttachmentPoint(string name)
         {
-            String path;
+            string path;
             switch (name)
             {
                 case "RotorAxis":
@@ -310,10 +310,10 @@ namespace SoundOfConfession
                     return null;
             }
 
-            Shape b = Api.Assets.TryGet(new AssetLocation("confession", path + ".json")).ToObject<Shape>();
-            b.ResolveReferences(Api.Logger, "");
+            Shape shape = Api.Assets.TryGet(new AssetLocation("confession", path + ".json")).ToObject<Shape>();
+            shape.ResolveReferences(Api.Logger, "");
 
-            foreach (var elem in b.Elements)
+            foreach (var elem in shape.Elements)
             {
                 if (elem.AttachmentPoints != null)
                 {
@@ -339,10 +339,10 @@ namespace SoundOfConfession
             }
             else
             {
-                Shape s = Api.Assets.TryGet(new AssetLocation("confession", Block.Attributes["shapes"][name].AsString() + ".json")).ToObject<Shape>();
+                Shape shape = Api.Assets.TryGet(new AssetLocation("confession", Block.Attributes["shapes"][name].AsString() + ".json")).ToObject<Shape>();
                 ((ICoreClientAPI)Api).Tesselator.TesselateShape(
                     Block,
-                    s,
+                    shape,
                     out MeshData mesh
                 );
                 // Shape units are sixteenths of a block. Bell and clapper are scaled about the
